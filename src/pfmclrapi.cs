@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Security;
@@ -20,6 +21,130 @@ public class PfmStatic
 		// handle is duplicated so the caller owns a separate SafeFileHandle that can be closed
 		// without closing the process's own stdout.
 		return Module1.ESafeDuplicateHandle(Module1.GetStdHandle(unchecked((UInt32)(-11L))), out outHandle);
+	}
+	public static unsafe int MarshallerFactory(out PfmMarshaller marshaller)
+	{
+		PfmNative.PfmMarshaller* pointer = null;
+		int error = Module1.PfmMarshallerFactory(&pointer);
+		marshaller = error == 0 ? new ShimMarshaller(&pointer) : null;
+		return error;
+	}
+}
+
+internal static unsafe class Module1
+{
+	// Characters in each name buffer that the native side passes.
+	internal const int nameMax = 256;
+	internal static readonly IntPtr*[] tables = { Table(typeof(PfmFormatterOps), ""), Table(typeof(PfmReadOnlyFormatterOps), "ReadOnly") };
+	[DllImport("kernel32")]
+	internal static extern IntPtr GetStdHandle(UInt32 stdHandle);
+	[DllImport("kernel32")]
+	private static extern IntPtr GetCurrentProcess();
+	[DllImport("kernel32", SetLastError = true)]
+	private static extern bool DuplicateHandle(IntPtr sourceProcess, IntPtr sourceHandle, IntPtr targetProcess, out IntPtr targetHandle, UInt32 desiredAccess, bool inheritHandle, UInt32 options);
+	[DllImport("pfmnative")]
+	internal static extern int PfmMarshallerFactory(PfmNative.PfmMarshaller** marshaller);
+	internal static int ESafeDuplicateHandle(IntPtr handle, out SafeFileHandle outHandle)
+	{
+		IntPtr process = GetCurrentProcess();
+		IntPtr copy;
+		// 2 is DUPLICATE_SAME_ACCESS.
+		bool duplicated = DuplicateHandle(process, handle, process, out copy, 0, false, 2);
+		outHandle = duplicated ? new SafeFileHandle(copy, true) : null;
+		return duplicated ? 0 : Marshal.GetLastWin32Error();
+	}
+	// Each member, in order, gets the function below of its name, the prefixed one first, or null.
+	private static IntPtr* Table(Type ops, string prefix)
+	{
+		MethodInfo[] members = ops.GetMethods();
+		Array.Sort(members, (a, b) => a.MetadataToken.CompareTo(b.MetadataToken));
+		IntPtr* table = (IntPtr*)NativeMemory.Alloc((nuint)members.Length, (nuint)sizeof(IntPtr));
+		BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+		for (int i = 0; i < members.Length; i++)
+		{
+			table[i] = (typeof(Module1).GetMethod(prefix + members[i].Name, flags) ?? typeof(Module1).GetMethod(members[i].Name, flags))?.MethodHandle.GetFunctionPointer() ?? IntPtr.Zero;
+		}
+		return table;
+	}
+	// The adapter's second field is a handle to the formatter.
+	private static PfmFormatterOps Full(IntPtr* ops)
+	{
+		return GCHandle.FromIntPtr(ops[1]).Target as PfmFormatterOps;
+	}
+	private static PfmReadOnlyFormatterOps ReadOnly(IntPtr* ops)
+	{
+		return (PfmReadOnlyFormatterOps)GCHandle.FromIntPtr(ops[1]).Target;
+	}
+	private static string[] Names(PfmNative.PfmNamePart* parts, Int32 count)
+	{
+		string[] names = new string[count];
+		for (int i = 0; i < count; i++)
+		{
+			names[i] = new string(*(char**)(parts + i));
+		}
+		return names;
+	}
+	private static int CopyName(int error, string name, char* buffer)
+	{
+		int length = Math.Min((name ?? "").Length, nameMax - 1);
+		name.AsSpan(0, length).CopyTo(new Span<char>(buffer, nameMax));
+		buffer[length] = '\0';
+		return error;
+	}
+	[UnmanagedCallersOnly]
+	static int Open(IntPtr* ops, PfmNative.PfmNamePart* parts, Int32 count, Int32 createFileType, Int32 createFileFlags, Int64 writeTime, Int64 newCreateOpenId, Int32 existingAccessLevel, Int64 newExistingOpenId, bool* existed, PfmOpenAttribs* openAttribs, Int64* parentFileId, char* endName)
+	{
+		string name = null;
+		return CopyName(Full(ops).Open(Names(parts, count), createFileType, createFileFlags, writeTime, newCreateOpenId, existingAccessLevel, newExistingOpenId, ref *existed, ref *openAttribs, ref *parentFileId, ref name), name, endName);
+	}
+	[UnmanagedCallersOnly]
+	static int ReadOnlyOpen(IntPtr* ops, PfmNative.PfmNamePart* parts, Int32 count, Int32 accessLevel, Int64 newOpenId, PfmOpenAttribs* openAttribs, char* endName)
+	{
+		string name = null;
+		return CopyName(ReadOnly(ops).Open(Names(parts, count), accessLevel, newOpenId, ref *openAttribs, ref name), name, endName);
+	}
+	[UnmanagedCallersOnly]
+	static int Move(IntPtr* ops, Int64 sourceOpenId, Int64 sourceParentFileId, char* sourceEndName, PfmNative.PfmNamePart* parts, Int32 count, byte deleteSource, Int64 writeTime, Int64 newExistingOpenId, bool* existed, PfmOpenAttribs* openAttribs, Int64* parentFileId, char* endName)
+	{
+		string name = null;
+		return CopyName(Full(ops).Move(sourceOpenId, sourceParentFileId, new string(sourceEndName), Names(parts, count), deleteSource != 0, writeTime, newExistingOpenId, ref *existed, ref *openAttribs, ref *parentFileId, ref name), name, endName);
+	}
+	[UnmanagedCallersOnly]
+	static int Delete(IntPtr* ops, Int64 openId, Int64 parentFileId, char* endName, Int64 writeTime)
+	{
+		return Full(ops).Delete(openId, parentFileId, new string(endName), writeTime);
+	}
+	[UnmanagedCallersOnly]
+	static int Write(IntPtr* ops, Int64 openId, Int64 fileOffset, byte* data, Int32 size, Int32* actualSize)
+	{
+		return Full(ops).Write(openId, fileOffset, new Span<byte>(data, size).ToArray(), size, ref *actualSize);
+	}
+	// These serve both tables.
+	[UnmanagedCallersOnly]
+	static int Close(IntPtr* ops, Int64 openId, Int64 openSequence)
+	{
+		return Full(ops)?.Close(openId, openSequence) ?? ReadOnly(ops).Close(openId, openSequence);
+	}
+	[UnmanagedCallersOnly]
+	static int List(IntPtr* ops, Int64 openId, Int64 listId, PfmNative.PfmMarshallerListResult* listResult)
+	{
+		using (ShimMarshallerListResult result = new ShimMarshallerListResult(listResult))
+		{
+			return Full(ops)?.List(openId, listId, result) ?? ReadOnly(ops).List(openId, listId, result);
+		}
+	}
+	[UnmanagedCallersOnly]
+	static int ListEnd(IntPtr* ops, Int64 openId, Int64 listId)
+	{
+		return Full(ops)?.ListEnd(openId, listId) ?? ReadOnly(ops).ListEnd(openId, listId);
+	}
+	[UnmanagedCallersOnly]
+	static int Read(IntPtr* ops, Int64 openId, Int64 fileOffset, byte* data, Int32 size, Int32* actualSize)
+	{
+		byte[] buffer = new byte[size];
+		int error = Full(ops)?.Read(openId, fileOffset, ref buffer, size, ref *actualSize) ?? ReadOnly(ops).Read(openId, fileOffset, ref buffer, size, ref *actualSize);
+		Marshal.Copy(buffer, 0, (IntPtr)data, *actualSize);
+		return error;
 	}
 }
 
@@ -166,6 +291,12 @@ public interface PfmMonitor : IDisposable
 	int Wait(Int64 nextChangeInstance, Int32 timeoutMsecs);
 	void Cancel();
 }
+public interface PfmAlerter : IDisposable
+{
+}
+public interface PfmFileLock : IDisposable
+{
+}
 
 internal unsafe partial class ShimMarshaller : PfmMarshaller
 {
@@ -178,6 +309,94 @@ internal unsafe partial class ShimMarshaller : PfmMarshaller
 		// wrapper releases it, and a second wrapper built from the same pointer gets null.
 		marshaller = *inMarshaller;
 		*inMarshaller = null;
+	}
+	~ShimMarshaller()
+	{
+		Dispose(false);
+	}
+	// The native table: release, then the PfmMarshaller members.
+	private IntPtr Function(int slot)
+	{
+		return (*(IntPtr**)marshaller)[slot];
+	}
+	public void SetTrace(string traceChannelName)
+	{
+		fixed (char* name = traceChannelName)
+		{
+			((delegate* unmanaged<void*, char*, void>)Function(1))(marshaller, name);
+		}
+	}
+	public void SetStatus(SafeFileHandle write)
+	{
+		statusWrite = write;
+		((delegate* unmanaged<void*, IntPtr, void>)Function(2))(marshaller, write.DangerousGetHandle());
+	}
+	public int ConvertSystemError(Int32 systemError)
+	{
+		return ((delegate* unmanaged<void*, Int32, int>)Function(3))(marshaller, systemError);
+	}
+	public int Identify(byte[] mountFileData, string formatterName)
+	{
+		fixed (byte* data = mountFileData)
+		fixed (char* name = formatterName)
+		{
+			return ((delegate* unmanaged<void*, byte*, Int32, char*, int>)Function(4))(marshaller, data, mountFileData.Length, name);
+		}
+	}
+	public int GetPassword(SafeFileHandle read, string prompt, out SecureString password)
+	{
+		char* buffer = stackalloc char[Module1.nameMax];
+		int error;
+		fixed (char* text = prompt)
+		{
+			error = ((delegate* unmanaged<void*, IntPtr, char*, char*, int>)Function(5))(marshaller, read.DangerousGetHandle(), text, buffer);
+		}
+		password = error == 0 ? new SecureString(buffer, MemoryMarshal.CreateReadOnlySpanFromNullTerminated(buffer).Length) : null;
+		password?.MakeReadOnly();
+		return error;
+	}
+	public int Serve(PfmFormatterOps formatterOps, Int32 volumeFlags, string formatterName, SafeFileHandle toFormatterRead, SafeFileHandle fromFormatterWrite)
+	{
+		ShimFormatterOps ops;
+		return Serve(6, (IntPtr*)&ops, formatterOps, volumeFlags, formatterName, toFormatterRead, fromFormatterWrite);
+	}
+	public int ServeReadOnly(PfmReadOnlyFormatterOps formatterOps, Int32 volumeFlags, string formatterName, SafeFileHandle toFormatterRead, SafeFileHandle fromFormatterWrite)
+	{
+		ShimReadOnlyFormatterOps ops;
+		return Serve(7, (IntPtr*)&ops, formatterOps, volumeFlags, formatterName, toFormatterRead, fromFormatterWrite);
+	}
+	private int Serve(int slot, IntPtr* ops, object formatterOps, Int32 volumeFlags, string formatterName, SafeFileHandle toFormatterRead, SafeFileHandle fromFormatterWrite)
+	{
+		GCHandle handle = GCHandle.Alloc(formatterOps);
+		int error;
+		ops[0] = (IntPtr)Module1.tables[slot - 6];
+		ops[1] = GCHandle.ToIntPtr(handle);
+		fixed (char* name = formatterName)
+		{
+			error = ((delegate* unmanaged<void*, IntPtr*, Int32, char*, IntPtr, IntPtr, int>)Function(slot))(marshaller, ops, volumeFlags, name, toFormatterRead.DangerousGetHandle(), fromFormatterWrite.DangerousGetHandle());
+		}
+		handle.Free();
+		return error;
+	}
+	public void Print(string data)
+	{
+		fixed (char* text = data)
+		{
+			((delegate* unmanaged<void*, char*, void>)Function(8))(marshaller, text);
+		}
+	}
+	private void ReleaseUnmanaged()
+	{
+		if (marshaller != null)
+		{
+			((delegate* unmanaged<void*, void>)Function(0))(marshaller);
+			marshaller = null;
+		}
+	}
+	private void ReleaseManaged()
+	{
+		ReleaseUnmanaged();
+		statusWrite = null;
 	}
 
 	#region IDisposable Support
@@ -215,6 +434,20 @@ internal partial class ShimMarshallerListResult : PfmMarshallerListResult, IDisp
 	public unsafe ShimMarshallerListResult(PfmNative.PfmMarshallerListResult *inListResult)
 	{
 		listResult = inListResult;
+	}
+	public unsafe bool Add(ref PfmAttribs attribs, string endName, out bool needMore)
+	{
+		needMore = false;
+		fixed (PfmAttribs* attribsPointer = &attribs)
+		fixed (char* name = endName)
+		fixed (bool* more = &needMore)
+		{
+			return ((delegate* unmanaged<void*, PfmAttribs*, char*, bool*, byte>)(*(IntPtr**)listResult)[0])(listResult, attribsPointer, name, more) != 0;
+		}
+	}
+	public unsafe void NoMore()
+	{
+		((delegate* unmanaged<void*, void>)(*(IntPtr**)listResult)[1])(listResult);
 	}
 	private void ReleaseUnmanaged()
 	{

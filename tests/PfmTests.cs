@@ -7,9 +7,11 @@ using Xunit;
 
 public class PfmTests
 {
+	// The tests' files, in their output folder.
+	private static int files;
 	private static SafeFileHandle Input(string text)
 	{
-		string path = Path.GetTempFileName();
+		string path = "file" + files++;
 		File.WriteAllText(path, text);
 		return File.OpenHandle(path);
 	}
@@ -21,7 +23,7 @@ public class PfmTests
 	}
 	private static string[] Serve(string requests, bool readOnly, out MemoryFormatter formatter)
 	{
-		string path = Path.GetTempFileName();
+		string path = "file" + files++;
 		PfmMarshaller marshaller = Marshaller();
 		formatter = new MemoryFormatter(marshaller);
 		using (SafeFileHandle write = File.OpenHandle(path, FileMode.Create, FileAccess.Write))
@@ -44,7 +46,7 @@ public class PfmTests
 	[Fact]
 	public void StatusAndPassword()
 	{
-		string path = Path.GetTempFileName();
+		string path = "file" + files++;
 		SecureString password;
 		using (PfmMarshaller marshaller = Marshaller())
 		{

@@ -24,7 +24,7 @@ public class MemoryFormatter : PfmFormatterOps, PfmReadOnlyFormatterOps
 		openAttribs.attribs.fileSize = name == "" ? 0 : files[name].Length;
 		return 0;
 	}
-	private MemoryStream File(Int64 openId, Int64 fileOffset)
+	private MemoryStream OpenFile(Int64 openId, Int64 fileOffset)
 	{
 		string name;
 		MemoryStream file = null;
@@ -103,7 +103,7 @@ public class MemoryFormatter : PfmFormatterOps, PfmReadOnlyFormatterOps
 	}
 	public int Read(Int64 openId, Int64 fileOffset, ref byte[] data, Int32 requestedSize, ref Int32 outActualSize)
 	{
-		MemoryStream file = File(openId, fileOffset);
+		MemoryStream file = OpenFile(openId, fileOffset);
 		if (file == null)
 		{
 			return notFound;
@@ -113,7 +113,7 @@ public class MemoryFormatter : PfmFormatterOps, PfmReadOnlyFormatterOps
 	}
 	public int Write(Int64 openId, Int64 fileOffset, byte[] data, Int32 requestedSize, ref Int32 outActualSize)
 	{
-		MemoryStream file = File(openId, fileOffset);
+		MemoryStream file = OpenFile(openId, fileOffset);
 		if (file == null)
 		{
 			return notFound;

@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Security;
-using System.Reflection.Emit;
-using System.Collections.Concurrent;
-using System.Threading;
 using Microsoft.Win32.SafeHandles;
-using System.Security.Cryptography;
 using Microsoft.VisualC;
 
 public class PfmStatic

@@ -10,8 +10,6 @@ public class PfmStatic
 {
 	public static unsafe Int32 Win32_GetStdoutHandle(out SafeFileHandle outHandle)
 	{
-		// Assigned first so the out parameter holds null when ESafeDuplicateHandle fails.
-		outHandle = null;
 		// The value -11 cast to UInt32 selects the standard output device for GetStdHandle; the
 		// handle is duplicated so the caller owns a separate SafeFileHandle that can be closed
 		// without closing the process's own stdout.

@@ -13,18 +13,18 @@ public class PfmStatic
 		// The value -11 cast to UInt32 selects the standard output device for GetStdHandle; the
 		// handle is duplicated so the caller owns a separate SafeFileHandle that can be closed
 		// without closing the process's own stdout.
-		return Module1.ESafeDuplicateHandle(Module1.GetStdHandle(unchecked((UInt32)(-11L))), out outHandle);
+		return NativeMethods.ESafeDuplicateHandle(NativeMethods.GetStdHandle(unchecked((UInt32)(-11L))), out outHandle);
 	}
 	public static unsafe int MarshallerFactory(out PfmMarshaller marshaller)
 	{
 		PfmNative.PfmMarshaller* pointer = null;
-		int error = Module1.PfmMarshallerFactory(&pointer);
+		int error = NativeMethods.PfmMarshallerFactory(&pointer);
 		marshaller = error == 0 ? new ShimMarshaller(&pointer) : null;
 		return error;
 	}
 }
 
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
 	// Characters in each name buffer that the native side passes.
 	internal const int nameMax = 256;
@@ -55,7 +55,7 @@ internal static unsafe class Module1
 		BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
 		for (int i = 0; i < members.Length; i++)
 		{
-			table[i] = (typeof(Module1).GetMethod(prefix + members[i].Name, flags) ?? typeof(Module1).GetMethod(members[i].Name, flags))?.MethodHandle.GetFunctionPointer() ?? IntPtr.Zero;
+			table[i] = (typeof(NativeMethods).GetMethod(prefix + members[i].Name, flags) ?? typeof(NativeMethods).GetMethod(members[i].Name, flags))?.MethodHandle.GetFunctionPointer() ?? IntPtr.Zero;
 		}
 		return table;
 	}
@@ -338,7 +338,7 @@ internal unsafe partial class ShimMarshaller : PfmMarshaller
 	}
 	public int GetPassword(SafeFileHandle read, string prompt, out SecureString password)
 	{
-		char* buffer = stackalloc char[Module1.nameMax];
+		char* buffer = stackalloc char[NativeMethods.nameMax];
 		int error;
 		fixed (char* text = prompt)
 		{
@@ -362,7 +362,7 @@ internal unsafe partial class ShimMarshaller : PfmMarshaller
 	{
 		GCHandle handle = GCHandle.Alloc(formatterOps);
 		int error;
-		ops[0] = (IntPtr)Module1.tables[slot - 6];
+		ops[0] = (IntPtr)NativeMethods.tables[slot - 6];
 		ops[1] = GCHandle.ToIntPtr(handle);
 		fixed (char* name = formatterName)
 		{

@@ -1,4 +1,4 @@
-/* Stand-in for the kernel32 calls of Module1 (libkernel32.so); a handle is a file descriptor. */
+/* Stand-in for the kernel32 calls of NativeMethods (libkernel32.so); a handle is a file descriptor. */
 #include <stdint.h>
 #include <unistd.h>
 

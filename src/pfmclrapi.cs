@@ -540,7 +540,7 @@ internal struct NativeBlock8
 	private long data;
 }
 /// <summary>
-/// A 16-byte native block; the managed interface of the same name is a separate type and only this
+/// A 16-byte native block; the managed interface PfmFormatterOps is a separate type and only this
 /// one is laid out for native use.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 16)]

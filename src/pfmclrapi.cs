@@ -59,10 +59,10 @@ internal static unsafe class NativeMethods
 		}
 		return table;
 	}
-	// The adapter's second field is a handle to the formatter.
+	// The adapter's fields are its table and a handle to the formatter; null when serving read-only.
 	private static PfmFormatterOps Full(IntPtr* ops)
 	{
-		return GCHandle.FromIntPtr(ops[1]).Target as PfmFormatterOps;
+		return ops[0] == (IntPtr)tables[0] ? (PfmFormatterOps)GCHandle.FromIntPtr(ops[1]).Target : null;
 	}
 	private static PfmReadOnlyFormatterOps ReadOnly(IntPtr* ops)
 	{
